@@ -203,7 +203,7 @@ public sealed class JobTests : IDisposable
     [Fact]
     public void FullLedgerPutsEachRowOnItsTabAndSummaryPointsAtItsColumns()
     {
-        var paid = Posted("A"); var usd = Posted("B"); usd.Currency = "USD"; usd.AutoPost();
+        var paid = Posted("A"); paid.Paid = 40m; var usd = Posted("B"); usd.Currency = "USD"; usd.AutoPost();
         var exception = new Receipt { Id = "C", Date = "2027-03-15", Currency = "CAD", Total = 5m }; exception.AutoPost();
         var rejected = Posted("D"); rejected.Status = "Rejected";
         var income = new Receipt { Id = "E", Date = "2027-03-16", Supplier = "Client", Currency = "CAD", Type = "Income", Net = 100m, Paid = 105m, Gst = 5m }; income.AutoPost();
@@ -216,7 +216,7 @@ public sealed class JobTests : IDisposable
         Assert.Equal(["D"], Column("REJECTED", 10));
         Assert.Equal(["Client"], Column("Income Detail", 2));
         var summary = wb.Worksheet("Summary");
-        Assert.Equal(new[] { 42.0, 100.0, 2.0, 42.0 }, new[] { 5, 6, 7, 10 }.Select(n => summary.Cell(n, 2).Value.GetNumber()));
+        Assert.Equal(new[] { 40.0, 100.0, 2.0, 42.0 }, new[] { 5, 6, 7, 10 }.Select(n => summary.Cell(n, 2).Value.GetNumber()));
         Assert.Equal(2.0, wb.Worksheet("GST ITC").Cell(5, 2).Value.GetNumber());
     }
 
