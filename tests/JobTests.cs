@@ -44,7 +44,7 @@ public sealed class JobTests : IDisposable
 
     Task<int> Import(string path) { store.NewQueue([path]); return Engine.Import(store.Queue()[0], store, "key", "model", settings, log.Add); }
 
-    static Receipt Posted(string id, string supplier = "Fuel Co") { var r = new Receipt { Id = id, Date = "2027-03-14", Supplier = supplier, Currency = "CAD", Total = 42m, Gst = 2m, DocumentType = "Paid receipt" }; r.AutoPost(); return r; }
+    static Receipt Posted(string id, string supplier = "Fuel Co") { var r = RuleTests.R(); r.Id = id; r.Supplier = supplier; return RuleTests.Post(r); }
 
     [Fact]
     public async Task PdfScanPagesRenderAtThreePixelsPerPointWithinLimits()

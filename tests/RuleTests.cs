@@ -7,10 +7,10 @@ namespace SoltaNex.Tests;
 /// <summary>The rules, branches and error paths that the jobs rest on.</summary>
 public sealed class RuleTests
 {
-    static Receipt R(string type = "Expense", string document = "Paid receipt", decimal? total = 42m, decimal? paid = null, string currency = "CAD") =>
+    internal static Receipt R(string type = "Expense", string document = "Paid receipt", decimal? total = 42m, decimal? paid = null, string currency = "CAD") =>
         new() { Id = "R", Date = "2027-03-14", Supplier = "Fuel Co", Type = type, DocumentType = document, Total = total, Paid = paid, Currency = currency, Gst = 2m };
 
-    static Receipt Post(Receipt r) { r.AutoPost(); return r; }
+    internal static Receipt Post(Receipt r) { r.AutoPost(); return r; }
 
     [Fact]
     public void AutoPostUsesAPaidReceiptAsPaymentButNotAnInvoice()
