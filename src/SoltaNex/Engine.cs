@@ -70,10 +70,10 @@ using var doc=JsonDocument.Parse(await Request(key,body));return JsonSerializer.
 /// </summary>
 public static async Task<byte[]> Render(PdfDocument pdf,uint page){using var p=pdf.GetPage(page);using var stream=new InMemoryRandomAccessStream();await p.RenderToStreamAsync(stream,new PdfPageRenderOptions{DestinationWidth=(uint)Math.Clamp(p.Size.Width*3,1400,3500)});stream.Seek(0);using var reader=new DataReader(stream.GetInputStreamAt(0));var n=checked((uint)stream.Size);if(await reader.LoadAsync(n)!=n)throw new IOException("Incomplete PDF rendering");var bytes=new byte[n];reader.ReadBytes(bytes);using var ms=new MemoryStream(bytes);using var bmp=new Bitmap(ms);return Jpeg(bmp);}
 /// <summary>
-/// Draws onto a white 24-bit canvas, so transparent areas turn white and the JPEG matches the
-/// DeviceRGB image that ImagePdf declares.
+/// Draws onto a white 24-bit canvas at the image's pixel size, whatever its DPI, so transparent
+/// areas turn white and the JPEG matches the DeviceRGB image that ImagePdf declares.
 /// </summary>
-public static byte[] Jpeg(Bitmap image){using var copy=new Bitmap(image.Width,image.Height,PixelFormat.Format24bppRgb);using(var g=Graphics.FromImage(copy)){g.Clear(Color.White);g.DrawImageUnscaled(image,0,0);}using var ms=new MemoryStream();copy.Save(ms,ImageFormat.Jpeg);return ms.ToArray();}
+public static byte[] Jpeg(Bitmap image){using var copy=new Bitmap(image.Width,image.Height,PixelFormat.Format24bppRgb);using(var g=Graphics.FromImage(copy)){g.Clear(Color.White);g.DrawImage(image,0,0,image.Width,image.Height);}using var ms=new MemoryStream();copy.Save(ms,ImageFormat.Jpeg);return ms.ToArray();}
 /// <summary>
 /// A box is rejected when any part is missing, negative or zero-sized, or when it runs past the
 /// edge by more than 0.01. In that case the whole page is kept and a note is appended.
