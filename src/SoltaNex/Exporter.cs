@@ -3,7 +3,7 @@
  * Exports folder. Write splits the selection into expense, income and rejected rows. It then fills
  * either a short set of receipt, exception and rejected tabs, or the full layout. In the full
  * layout every summary figure is a SUMIFS formula over the Expense Ledger or Income Detail rows,
- * so edits made in Excel flow through to the totals. Sheet1 creates each tab with a shared title,
+ * so edits made in Excel flow through to the totals. AddSheet creates each tab with a shared title,
  * subtitle and header on row 4, and all data starts on row 5, which every formula range assumes.
  * Row, Cell and Hyperlink do the writing of individual cells.
  */
@@ -48,27 +48,27 @@ public static class Exporter
         {
             // Tabs appear in creation order, so Summary comes first; its KPI formulas are written
             // later, once last and ilast are known.
-            var s = Sheet1(wb, "Summary", ["Metric", "Amount CAD", "Basis"], settings,
+            var s = AddSheet(wb, "Summary", ["Metric", "Amount CAD", "Basis"], settings,
                 "Automatically recorded transactions; USD and other currencies are not converted.", acrossPeriods, scope);
             // This header order fixes the column letters used by Sum and FillTable: F currency, H
             // GST, I PST, J HST, M paid, N status, T fiscal year, Y month, AB ITC flag, AC rate,
             // AD and AE provisional ITC. Reordering the headers or FillTable's values breaks every
             // summary formula.
-            var d = Sheet1(wb, "Expense Ledger", ["ID", "Date", "Supplier", "Category", "Description", "Currency", "Net / subtotal", "GST documented (5%)", "PST / QST documented", "HST outside BC", "Rounding", "Document total", "Paid", "Status", "Document type", "Payment", "Reference", "Source PDF / location", "Notes / review", "Fiscal year end", "Source", "Transaction type", "Estimated digital GST ITC", "GST ITC basis", "Month", "Open original evidence", "Evidence handling", "Provisional ITC included", "ITC rate (%)", "Provisional GST ITC", "Provisional HST ITC"], settings,
+            var d = AddSheet(wb, "Expense Ledger", ["ID", "Date", "Supplier", "Category", "Description", "Currency", "Net / subtotal", "GST documented (5%)", "PST / QST documented", "HST outside BC", "Rounding", "Document total", "Paid", "Status", "Document type", "Payment", "Reference", "Source PDF / location", "Notes / review", "Fiscal year end", "Source", "Transaction type", "Estimated digital GST ITC", "GST ITC basis", "Month", "Open original evidence", "Evidence handling", "Provisional ITC included", "ITC rate (%)", "Provisional GST ITC", "Provisional HST ITC"], settings,
                 "Full FY2025 ledger layout adapted for ongoing capture. Data exceptions not posted. GST/HST estimates are provisional.", acrossPeriods, scope);
             var ledger = valid.Where(r => !r.Rejected).ToList();
             FillTable(d, ledger, settings);
             // This tab draws on all rows, income included, and also takes posted rows whose date
             // does not parse; rejected rows stay out.
             Sheet(wb, "Exceptions and duplicates", rows.Where(r => !r.Rejected && (!r.Posted || !Settings.TryDate(r.Date, out _))).ToList(), acrossPeriods, settings, scope);
-            var fs = Sheet1(wb, "Fiscal Summary", ["Fiscal year", "Currency", "Net payments", "GST documented", "PST documented", "HST documented"], settings, "", acrossPeriods, scope);
-            var ms = Sheet1(wb, "Monthly Summary", ["Month", "Currency", "Net payments", "GST documented", "PST documented", "HST documented"], settings, "", acrossPeriods, scope);
-            Sheet1(wb, "Handwritten Controls", ["Month", "Category", "Reported amount", "Itemized amount", "Difference", "Source", "Notes"], settings, "Reserved for manual control totals; no automatic handwritten reconciliation in this build.", acrossPeriods, scope);
-            var itc = Sheet1(wb, "GST ITC", ["Metric", "Amount CAD", "Basis"], settings, "Provisional ITCs: 100% of documented Canadian purchase GST/HST by default, including meals. Accountant must adjust before filing.", acrossPeriods, scope);
-            var tx = Sheet1(wb, "Tax Estimates", ["Metric", "Amount CAD", "Basis"], settings, acrossPeriods ? "Combined selected-period figures; not a single-year tax estimate or tax return." : "Illustrative cash-based planning only, not a tax return.", acrossPeriods, scope);
-            Sheet1(wb, "Digital Formula Audit", ["Source", "Category", "Reported amount", "Recalculated amount", "Difference", "Notes"], settings, "Reserved for future digital spreadsheet import and audit.", acrossPeriods, scope);
-            Sheet1(wb, "Digital Reconciliation", ["Date", "Source category", "Gross amount", "Currency", "Treatment", "Notes"], settings, "Reserved for future digital import and overlap reconciliation.", acrossPeriods, scope);
-            var inc = Sheet1(wb, "Income Detail", ["Date", "Customer", "Category", "Revenue excl tax", "Invoice", "Month", "Source", "Currency", "Status", "GST", "HST", "PDF", "FY"], settings, "", acrossPeriods, scope);
+            var fs = AddSheet(wb, "Fiscal Summary", ["Fiscal year", "Currency", "Net payments", "GST documented", "PST documented", "HST documented"], settings, "", acrossPeriods, scope);
+            var ms = AddSheet(wb, "Monthly Summary", ["Month", "Currency", "Net payments", "GST documented", "PST documented", "HST documented"], settings, "", acrossPeriods, scope);
+            AddSheet(wb, "Handwritten Controls", ["Month", "Category", "Reported amount", "Itemized amount", "Difference", "Source", "Notes"], settings, "Reserved for manual control totals; no automatic handwritten reconciliation in this build.", acrossPeriods, scope);
+            var itc = AddSheet(wb, "GST ITC", ["Metric", "Amount CAD", "Basis"], settings, "Provisional ITCs: 100% of documented Canadian purchase GST/HST by default, including meals. Accountant must adjust before filing.", acrossPeriods, scope);
+            var tx = AddSheet(wb, "Tax Estimates", ["Metric", "Amount CAD", "Basis"], settings, acrossPeriods ? "Combined selected-period figures; not a single-year tax estimate or tax return." : "Illustrative cash-based planning only, not a tax return.", acrossPeriods, scope);
+            AddSheet(wb, "Digital Formula Audit", ["Source", "Category", "Reported amount", "Recalculated amount", "Difference", "Notes"], settings, "Reserved for future digital spreadsheet import and audit.", acrossPeriods, scope);
+            AddSheet(wb, "Digital Reconciliation", ["Date", "Source category", "Gross amount", "Currency", "Treatment", "Notes"], settings, "Reserved for future digital import and overlap reconciliation.", acrossPeriods, scope);
+            var inc = AddSheet(wb, "Income Detail", ["Date", "Customer", "Category", "Revenue excl tax", "Invoice", "Month", "Source", "Currency", "Status", "GST", "HST", "PDF", "FY"], settings, "", acrossPeriods, scope);
             // Income rows start below the header on row 5; ilast assumes exactly one row per
             // income item.
             int n = 5;
@@ -79,7 +79,7 @@ public static class Exporter
                 Row(inc, n, r.Date, r.Supplier, r.Category, r.Net, r.Reference, r.Month, r.Original, r.Currency, r.Status, r.Gst, r.Hst, "", settings.FiscalYearFor(r));
                 Hyperlink(inc.Cell(n, 12), r.Evidence); n++;
             }
-            var sc = Sheet1(wb, "Sales GST Detail", ["Invoice date", "Customer", "Invoice", "Taxable sales", "GST charged", "HST charged", "Currency", "Status"], settings, "", acrossPeriods, scope);
+            var sc = AddSheet(wb, "Sales GST Detail", ["Invoice date", "Customer", "Invoice", "Taxable sales", "GST charged", "HST charged", "Currency", "Status"], settings, "", acrossPeriods, scope);
             n = 5;
             foreach (var r in incomeRows) { Row(sc, n++, r.Date, r.Supplier, r.Reference, r.Net, r.Gst, r.Hst, r.Currency, r.Status); }
             // last and ilast are the final data rows of the ledger and income tabs, e.g. 12
@@ -98,8 +98,8 @@ public static class Exporter
             // it can differ from the Exceptions tab.
             Row(s, 11, "Exceptions / excluded count", rows.Count(r => !r.Posted), "Not included in posted amounts");
             s.Column(1).Width = 37; s.Column(3).Width = 60;
-            // F and G are the next free rows on Fiscal Summary and Monthly Summary.
-            int F = 5, G = 5;
+            // fiscalRow and monthRow are the next free rows on Fiscal Summary and Monthly Summary.
+            int fiscalRow = 5, monthRow = 5;
             // Summaries: one row per fiscal year or calendar month and currency.
             var years = acrossPeriods ? rows.Where(r => Settings.TryDate(r.Date, out _)).Select(settings.FiscalYearFor).Distinct().OrderBy(y => y).DefaultIfEmpty(year).ToList() : [year];
             // Across periods, months are the distinct Month values of dated rows, matched against
@@ -120,23 +120,23 @@ public static class Exporter
             {
                 foreach (var fy in years)
                 {
-                    Row(fs, F, "FY" + fy, cur);
+                    Row(fs, fiscalRow, "FY" + fy, cur);
                     int c = 3;
-                    foreach (var col in new[] { "M", "H", "I", "J" }) fs.Cell(F, c++).FormulaA1 = Sum(col, cur, "", false, fy, last, acrossPeriods, year);
-                    F++;
+                    foreach (var col in new[] { "M", "H", "I", "J" }) fs.Cell(fiscalRow, c++).FormulaA1 = Sum(col, cur, "", false, fy, last, acrossPeriods, year);
+                    fiscalRow++;
                 }
                 foreach (var period in months)
                 {
-                    Row(ms, G, period, cur);
+                    Row(ms, monthRow, period, cur);
                     int c = 3;
                     // No fiscal year is passed here. In a single period the year filter still
                     // applies, so a month listed outside that fiscal year sums to 0.
-                    foreach (var col in new[] { "M", "H", "I", "J" }) ms.Cell(G, c++).FormulaA1 = Sum(col, cur, period, false, null, last, acrossPeriods, year);
-                    G++;
+                    foreach (var col in new[] { "M", "H", "I", "J" }) ms.Cell(monthRow, c++).FormulaA1 = Sum(col, cur, period, false, null, last, acrossPeriods, year);
+                    monthRow++;
                 }
             }
-            fs.Range(5, 3, F - 1, 6).Style.NumberFormat.Format = "#,##0.00";
-            ms.Range(5, 3, G - 1, 6).Style.NumberFormat.Format = "#,##0.00";
+            fs.Range(5, 3, fiscalRow - 1, 6).Style.NumberFormat.Format = "#,##0.00";
+            ms.Range(5, 3, monthRow - 1, 6).Style.NumberFormat.Format = "#,##0.00";
             // AD and AE hold the per-row ITC formulas. The itc flag can stay false because a row
             // with rate 0 contributes 0 anyway.
             Kpi(itc, 5, "Provisional GST ITC", Sum("AD", "CAD", "", false, null, last, acrossPeriods, year), "Documented GST × provisional rate");
@@ -190,7 +190,7 @@ public static class Exporter
     /// Rows 1 and 2 hold the title and subtitle, merged across at most eight columns; row 3 is
     /// blank, row 4 holds the frozen headers, and callers write data from row 5.
     /// </summary>
-    private static IXLWorksheet Sheet1(XLWorkbook wb, string name, string[] cols, Settings s, string subtitle = "", bool acrossPeriods = false, string scope = "")
+    private static IXLWorksheet AddSheet(XLWorkbook wb, string name, string[] cols, Settings s, string subtitle = "", bool acrossPeriods = false, string scope = "")
     {
         var sh = wb.AddWorksheet(name);
         sh.Cell(1, 1).Value = s.Company + " | TELRAVIK ACCOUNT CAPTURE — " + (acrossPeriods ? "MULTI-YEAR / SELECTED RECORDS" : s.Start.ToString("yyyy-MM-dd") + " to " + s.End.ToString("yyyy-MM-dd"));
@@ -236,7 +236,7 @@ public static class Exporter
     /// </summary>
     private static void Sheet(XLWorkbook wb, string name, List<Receipt> rows, bool acrossPeriods, Settings settings, string scope)
     {
-        var s = Sheet1(wb, name, ["Date", "Supplier", "Category", "Currency", "Amount paid", "GST", "PST", "HST", "Status", "Receipt ID", "PDF", "Notes"], settings, "Data exceptions, duplicates and exclusions are not counted. No approval step.", acrossPeriods, scope);
+        var s = AddSheet(wb, name, ["Date", "Supplier", "Category", "Currency", "Amount paid", "GST", "PST", "HST", "Status", "Receipt ID", "PDF", "Notes"], settings, "Data exceptions, duplicates and exclusions are not counted. No approval step.", acrossPeriods, scope);
         int n = 5;
         // The PDF column links to Evidence, falling back to Original; when both are empty the cell
         // stays blank.
@@ -290,7 +290,7 @@ public static class Exporter
 
     internal static void Row(IXLWorksheet s, int n, params object?[] values)
     {
-        for (int i = 0; i < values.Length; i++) SoltaNex.Exporter.Cell(s.Cell(n, i + 1), values[i]);
+        for (int i = 0; i < values.Length; i++) Cell(s.Cell(n, i + 1), values[i]);
         // Even rows are banded, but only across the columns actually written.
         if (n % 2 == 0) s.Range(n, 1, n, values.Length).Style.Fill.BackgroundColor = XLColor.FromHtml("#EFF5F9");
     }
