@@ -24,12 +24,12 @@ internal sealed class ExportRange : Form
         foreach (var x in new[] { from, to }) { x.MinDate = start; x.MaxDate = end; }
         from.Value = start; to.Value = end;
         var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Padding = new(12) };
-        Controls.Add(panel); ex("From", from, panel); ex("Through", to, panel);
+        Controls.Add(panel); AddRow("From", from, panel); AddRow("Through", to, panel);
         var save = new Button { Text = "EXPORT", AutoSize = true, BackColor = System.Drawing.Color.DarkGreen, ForeColor = System.Drawing.Color.White };
         // For example, a From of 2024-03-05 and a To of 2024-03-04 shows the message, and the
         // dialog stays open.
         save.Click += (_, _) => { if (From > To) { MessageBox.Show("Start must be on or before end."); return; } DialogResult = DialogResult.OK; Close(); };
         panel.Controls.Add(save); AcceptButton = save;
     }
-    static void ex(string label, Control c, FlowLayoutPanel p) { var r = new FlowLayoutPanel { AutoSize = true, WrapContents = false }; r.Controls.Add(new Label { Text = label, Width = 120, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }); r.Controls.Add(c); p.Controls.Add(r); }
+    static void AddRow(string label, Control c, FlowLayoutPanel p) { var r = new FlowLayoutPanel { AutoSize = true, WrapContents = false }; r.Controls.Add(new Label { Text = label, Width = 120, TextAlign = System.Drawing.ContentAlignment.MiddleLeft }); r.Controls.Add(c); p.Controls.Add(r); }
 }

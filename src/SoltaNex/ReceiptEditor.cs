@@ -30,23 +30,23 @@ internal sealed class ReceiptEditor : Form
         add("Subtotal", r.Net); add("GST", r.Gst); add("PST", r.Pst); add("HST", r.Hst); add("Rounding", r.Rounding);
         add("Document total", r.Total); add("Amount paid", r.Paid); add("Document type", r.DocumentType); add("Payment method", r.Payment); add("Reference", r.Reference); add("Notes", r.Notes);
         // A type outside the four choices is shown, and then saved, as Other.
-        type.Items.AddRange(new object[] { "Expense", "Refund", "Income", "Other" }); type.SelectedItem = type.Items.Contains(r.Type) ? r.Type : "Other"; flex("Transaction type", type);
-        status.Items.AddRange(new object[] { "Automatic", "Rejected", "Excluded" }); status.SelectedItem = r.Rejected ? "Rejected" : (r.Status == "Excluded" ? "Excluded" : "Automatic"); flex("Ledger treatment", status);
+        type.Items.AddRange(new object[] { "Expense", "Refund", "Income", "Other" }); type.SelectedItem = type.Items.Contains(r.Type) ? r.Type : "Other"; addRow("Transaction type", type);
+        status.Items.AddRange(new object[] { "Automatic", "Rejected", "Excluded" }); status.SelectedItem = r.Rejected ? "Rejected" : (r.Status == "Excluded" ? "Excluded" : "Automatic"); addRow("Ledger treatment", status);
         add("ITC % (blank = automatic)", r.ItcPercentOverride);
-        flex("Default ITC", new Label { Text = "100% of documented Canadian purchase GST/HST, including meals, for provisional accounting only. Accountant may adjust. Enter 0 to opt out.", AutoSize = true, MaximumSize = new(470, 0) });
+        addRow("Default ITC", new Label { Text = "100% of documented Canadian purchase GST/HST, including meals, for provisional accounting only. Accountant may adjust. Enter 0 to opt out.", AutoSize = true, MaximumSize = new(470, 0) });
         // The evidence path is combined with root and opened by the shell's default handler. An
         // empty path does nothing, and a launch failure is shown rather than thrown.
-        var open = new Button { Text = "OPEN SUPPORTING PDF", AutoSize = true }; open.Click += (_, _) => { if (r.Evidence != "") { try { Process.Start(new ProcessStartInfo(Path.Combine(root, r.Evidence)) { UseShellExecute = true }); } catch (Exception e) { MessageBox.Show(e.Message); } } }; flex("Evidence", open);
+        var open = new Button { Text = "OPEN SUPPORTING PDF", AutoSize = true }; open.Click += (_, _) => { if (r.Evidence != "") { try { Process.Start(new ProcessStartInfo(Path.Combine(root, r.Evidence)) { UseShellExecute = true }); } catch (Exception e) { MessageBox.Show(e.Message); } } }; addRow("Evidence", open);
         var save = new Button { Text = "SAVE CHANGES", AutoSize = true, BackColor = System.Drawing.Color.DarkGreen, ForeColor = System.Drawing.Color.White };
         save.Click += (_, _) => { try { Commit(); DialogResult = DialogResult.OK; Close(); } catch (Exception e) { MessageBox.Show(e.Message, "Check entry"); } };
-        flex("", save);
-        var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel }; flex("", cancel);
+        addRow("", save);
+        var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel }; addRow("", cancel);
         CancelButton = cancel;
 
         // Decimals are written in invariant culture so D can parse them back the same way, for
         // example 12.5m shows as 12.5. A null value shows as blank.
-        void add(string name, object value) { var t = new TextBox { Text = value is decimal m ? m.ToString(System.Globalization.CultureInfo.InvariantCulture) : value?.ToString() ?? "", Multiline = name == "Notes", Height = name == "Notes" ? 85 : 30 }; fields[name] = t; flex(name, t); }
-        void flex(string label, Control c)
+        void add(string name, object value) { var t = new TextBox { Text = value is decimal m ? m.ToString(System.Globalization.CultureInfo.InvariantCulture) : value?.ToString() ?? "", Multiline = name == "Notes", Height = name == "Notes" ? 85 : 30 }; fields[name] = t; addRow(name, t); }
+        void addRow(string label, Control c)
         {
             body.RowStyles.Add(new(SizeType.AutoSize));
             body.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left }, 0, row);
@@ -61,13 +61,12 @@ internal sealed class ReceiptEditor : Form
     decimal? D(string k) { string s = S(k); if (s == "") return null; if (!decimal.TryParse(s, System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out decimal v)) throw new InvalidOperationException("Invalid number: " + k); return decimal.Round(v, 2); }
     void Commit()
     {
-        int office = 100;
         string date = S("Date (YYYY-MM-DD)"), supplier = S("Supplier / customer"), currency = S("Currency").ToUpperInvariant();
         string st = (string)status.SelectedItem, ty = (string)type.SelectedItem;
         decimal? paid = D("Amount paid"), net = D("Subtotal"), gst = D("GST"), pst = D("PST"), hst = D("HST"), round = D("Rounding"), total = D("Document total"), itc = D("ITC % (blank = automatic)");
         // Exactly 0 and 100 are accepted, and 100.004 also passes because D has already rounded it
         // to 100.00.
-        if (itc.HasValue && (itc < 0 || itc > office)) throw new InvalidOperationException("ITC percentage must be 0 to 100, or blank for automatic.");
+        if (itc.HasValue && (itc < 0 || itc > 100)) throw new InvalidOperationException("ITC percentage must be 0 to 100, or blank for automatic.");
         r.Date = date; r.Supplier = supplier; r.Category = S("Category"); r.Description = S("Description"); r.Currency = currency;
         r.Net = net; r.Gst = gst; r.Pst = pst; r.Hst = hst; r.Rounding = round; r.Total = total; r.Paid = paid; r.DocumentType = S("Document type"); r.Payment = S("Payment method"); r.Reference = S("Reference"); r.Notes = S("Notes"); r.Type = ty;
         // Choosing Automatic does not clear an existing rejection, so Status stays Rejected while
