@@ -102,7 +102,7 @@ sealed class MainWindow : Form {
         grid = new DataGridView { ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, MultiSelect = true, SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.DisplayedCells, RowHeadersVisible = false, Dock = DockStyle.Fill, BackgroundColor = Color.White };
         hints = new ToolTip();
         totals = new Label { AutoSize = true, ForeColor = Color.White, Padding = new Padding(4) };
-        lastActivity = new Label { Dock = DockStyle.Fill, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, ForeColor = Color.FromArgb(24, 53, 75) };
+        lastActivity = new Label { Dock = DockStyle.Fill, AutoEllipsis = true, TextAlign = ContentAlignment.MiddleLeft, ForeColor = navy };
         Text = "BRASATOR | Version 0.12";
         // The window size is capped by the primary screen's working area, falling back to the full
         // size when no screen is reported.
@@ -122,9 +122,8 @@ sealed class MainWindow : Form {
         try { key = Engine.ReadKey(root); } catch { key = ""; }
         scanner.Text = cfg.Scanner; model.Text = cfg.Model; company.Text = cfg.Company;
         startDate.Value = cfg.Start; endDate.Value = cfg.End;
-        // Index 1 is the simplified ledger; any SimpleLedger value other than an explicit false
-        // selects it.
-        ledgerType.Items.AddRange(["Full accounting ledger", "Simplified receipts ledger"]); ledgerType.SelectedIndex = cfg.SimpleLedger != false ? 1 : 0;
+        // Index 1 is the simplified ledger.
+        ledgerType.Items.AddRange(["Full accounting ledger", "Simplified receipts ledger"]); ledgerType.SelectedIndex = cfg.SimpleLedger ? 1 : 0;
         allYears.Checked = cfg.AllYears;
         view.Items.AddRange(["All records", "Posted", "REJECTED", "Data exceptions", "Latest scan", "Not exported"]); view.SelectedIndex = 0;
         exportMode.Items.AddRange(["Complete fiscal ledger", "New records only", "Date range", "Selected receipts only", "All fiscal years"]); exportMode.SelectedIndex = 0;
@@ -471,7 +470,7 @@ sealed class MainWindow : Form {
         // exported for the current ledger type. In simplified mode, not exported also drops
         // non-rejected income to match what Export includes. The newest batch sorts first. The Id
         // column must stay because SelectedMany reads it.
-        grid.DataSource=scope.Where(r=>view.SelectedIndex switch{1=>r.Posted,2=>r.Rejected,3=>r.Status=="Exception"||r.Status=="Review",4=>latest.Contains(r.Id),5=>!marks.ContainsKey(r.Id)&&(!cfg.SimpleLedger||r.Type!="Income"||r.Rejected),_=>true}).OrderByDescending(r=>latest.Contains(r.Id)).ThenByDescending(r=>r.Date).Select(r=>{string by;return new{NEW=latest.Contains(r.Id)?"NEW":"",r.Date,r.Supplier,EXPORTED=marks.TryGetValue(r.Id,out by)?DateTimeOffset.Parse(by).LocalDateTime.ToString("yyyy-MM-dd HH:mm"):"Not exported",REJECTED=r.Rejected?"YES":"",r.Category,r.Currency,Amount=r.Paid,r.Gst,r.Pst,r.Hst,r.Status,FiscalEnd=cfg.PeriodLabel(r),r.Type,ITCpercent=r.PostedItcPercent,r.Id,r.Notes};}).ToList();
+        grid.DataSource=scope.Where(r=>view.SelectedIndex switch{1=>r.Posted,2=>r.Rejected,3=>r.Status=="Exception"||r.Status=="Review",4=>latest.Contains(r.Id),5=>!marks.ContainsKey(r.Id)&&(!cfg.SimpleLedger||r.Type!="Income"||r.Rejected),_=>true}).OrderByDescending(r=>latest.Contains(r.Id)).ThenByDescending(r=>r.Date).Select(r=>new{NEW=latest.Contains(r.Id)?"NEW":"",r.Date,r.Supplier,EXPORTED=marks.TryGetValue(r.Id,out var by)?DateTimeOffset.Parse(by).LocalDateTime.ToString("yyyy-MM-dd HH:mm"):"Not exported",REJECTED=r.Rejected?"YES":"",r.Category,r.Currency,Amount=r.Paid,r.Gst,r.Pst,r.Hst,r.Status,FiscalEnd=cfg.PeriodLabel(r),r.Type,ITCpercent=r.PostedItcPercent,r.Id,r.Notes}).ToList();
         // These wide text columns get fixed widths so automatic sizing does not stretch the grid.
         if(grid.Columns.Contains("Supplier")){grid.Columns["Supplier"].AutoSizeMode=DataGridViewAutoSizeColumnMode.None;grid.Columns["Supplier"].Width=210;} if(grid.Columns.Contains("Notes")){grid.Columns["Notes"].AutoSizeMode=DataGridViewAutoSizeColumnMode.None;grid.Columns["Notes"].Width=300;}
         if(grid.Columns.Contains("Id")){grid.Columns["Id"].AutoSizeMode=DataGridViewAutoSizeColumnMode.None;grid.Columns["Id"].Width=125;}
