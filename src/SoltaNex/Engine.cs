@@ -27,11 +27,11 @@ private static object NullableType(string t)=>new{type=new[]{t,"null"}};
 /// <summary>
 /// Text fields are plain strings, so the model returns an empty string rather than null for them.
 /// </summary>
-private static object Schema(){var properties=new System.Collections.Generic.Dictionary<string,object>();foreach(var name in new[]{"date","supplier","category","description","currency","documentType","payment","reference","notes","type"})properties[name]=new{type="string"};
+private static object Schema(){var properties=new Dictionary<string,object>();foreach(var name in new[]{"date","supplier","category","description","currency","documentType","payment","reference","notes","type"})properties[name]=new{type="string"};
 foreach(var name in new[]{"net","gst","pst","hst","rounding","total","paid","x","y","width","height"})properties[name]=NullableType("number");
 // Every property is listed as required and extra properties are refused, which strict structured
 // output requires. Optional numbers are expressed as nullable types instead.
-return new{type="object",properties=new System.Collections.Generic.Dictionary<string,object>{["receipts"]=new{type="array",items=new{type="object",properties,required=properties.Keys.ToArray(),additionalProperties=false}}},required=new[]{"receipts"},additionalProperties=false};}
+return new{type="object",properties=new Dictionary<string,object>{["receipts"]=new{type="array",items=new{type="object",properties,required=properties.Keys.ToArray(),additionalProperties=false}}},required=new[]{"receipts"},additionalProperties=false};}
 
 private sealed class RetryableApiException:Exception{public RetryableApiException(string message,TimeSpan? delay):base(message)=>Delay=delay;public TimeSpan? Delay{get;}}
 /// <summary>
