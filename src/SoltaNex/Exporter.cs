@@ -172,7 +172,7 @@ public static class Exporter
 
         // The timestamp plus six hex characters of a new GUID keep two exports made in the same
         // second from sharing a name.
-        string name = (simple ? "NI_Receipts_Only_FY" : "NI_Account_Capture_FY")
+        string name = FilePrefix(simple)
             + (acrossPeriods ? (scope.StartsWith("SELECTED") ? "SELECTED" : "ALL_YEARS")
                : settings.Start.ToString("yyyyMMdd") + "_" + settings.End.ToString("yyyyMMdd")) + "_"
             + DateTime.Now.ToString("yyyyMMdd_HHmmss") + "_" + Guid.NewGuid().ToString("N")[..6] + ".xlsx";
@@ -185,6 +185,11 @@ public static class Exporter
         finally { if (File.Exists(temp)) File.Delete(temp); }
         return path;
     }
+
+    /// <summary>
+    /// File name prefix of each ledger type's workbooks; OPEN LEDGER searches Exports for it.
+    /// </summary>
+    internal static string FilePrefix(bool simple) => simple ? "NI_Receipts_Only_FY" : "NI_Account_Capture_FY";
 
     /// <summary>
     /// Rows 1 and 2 hold the title and subtitle, merged across at most eight columns; row 3 is

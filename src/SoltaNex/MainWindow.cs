@@ -548,7 +548,7 @@ sealed class MainWindow : Form {
     /// Opens the newest export for the current ledger type, chosen by creation time and then last
     /// write time.
     /// </summary>
-    void OpenLedger(){string folder=Path.Combine(root,"Exports");string pattern=ledgerType.SelectedIndex==1?"NI_Receipts_Only_FY*.xlsx":"NI_Account_Capture_FY*.xlsx";var latest=Directory.Exists(folder)?new DirectoryInfo(folder).EnumerateFiles(pattern).OrderByDescending(f=>f.CreationTimeUtc).ThenByDescending(f=>f.LastWriteTimeUtc).FirstOrDefault():null;if(latest==null){MessageBox.Show(this,"No saved spreadsheet for the selected ledger type. Export a ledger first or select the other ledger type.","Open ledger");return;}OpenPath(latest.FullName);Log("Opened existing ledger: "+latest.Name);}
+    void OpenLedger(){string folder=Path.Combine(root,"Exports");string pattern=Exporter.FilePrefix(ledgerType.SelectedIndex==1)+"*.xlsx";var latest=Directory.Exists(folder)?new DirectoryInfo(folder).EnumerateFiles(pattern).OrderByDescending(f=>f.CreationTimeUtc).ThenByDescending(f=>f.LastWriteTimeUtc).FirstOrDefault():null;if(latest==null){MessageBox.Show(this,"No saved spreadsheet for the selected ledger type. Export a ledger first or select the other ledger type.","Open ledger");return;}OpenPath(latest.FullName);Log("Opened existing ledger: "+latest.Name);}
     /// <summary>
     /// Modes 3 and 4 ignore the fiscal period, while the others keep in-period or undated records.
     /// The simplified ledger drops non-rejected income. Mode 1 keeps only records with no export
